@@ -522,7 +522,7 @@ namespace ftpResponse
                     if (findData.dwFileAttributes == FileAttributes.Directory)
                     {
                         String name = findData.cFileName.ToString();
-                        if (name != "System Volume Information" && name != "RECYLER" && name != "..")
+                        if (name != "System Volume Information" && name != "RECYCLER" && name != "..")
                         {
                             ListOfDirectories.Add(new FTPDirectory(_Dir, name, FileTimeToDateTime(findData.ftLastWriteTime)));
                         }
@@ -530,7 +530,7 @@ namespace ftpResponse
                     else
                     {
                         ListOfFiles.Add(new FTPFile(_Dir, findData.cFileName.ToString(), findData.nFileSizeLow + findData.nFileSizeHigh,
-                            FileTimeToDateTime(findData.ftCreationTime)));
+                            FileTimeToDateTime(findData.ftLastWriteTime)));
                     }
 
                     while (InternetFindNextFile(findHandle, out findData) != IntPtr.Zero)
@@ -538,7 +538,7 @@ namespace ftpResponse
                         if (findData.dwFileAttributes == FileAttributes.Directory)
                         {
                             String name = findData.cFileName.ToString();
-                            if (name != "System Volume Information" && name != "RECYLER" && name != "..")
+                            if (name != "System Volume Information" && name != "RECYCLER" && name != "..")
                             {
                                 ListOfDirectories.Add(new FTPDirectory(_Dir, name, FileTimeToDateTime(findData.ftLastWriteTime)));
                             }
