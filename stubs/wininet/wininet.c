@@ -197,11 +197,11 @@ void *InternetConnectA(void *session, const char *server, int port, const char *
                        const char *password, int service, int flags, int context)
 {
     struct addrinfo hints = { .ai_family = AF_INET, .ai_socktype = SOCK_STREAM }, *found;
-    char service_[16];
+    char portText[16];
     if (!begin(session, SESSION))
         return NULL;
-    snprintf(service_, sizeof service_, "%d", port);
-    if (getaddrinfo(server, service_, &hints, &found) != 0)
+    snprintf(portText, sizeof portText, "%d", port);
+    if (getaddrinfo(server, portText, &hints, &found) != 0)
         return NULL;
     handle *c = calloc(1, sizeof(handle));
     c->passive = (flags & 0x08000000) != 0;
