@@ -519,7 +519,7 @@ namespace ftpResponse
                 // keep only the ".." entry, if any.
                 if (findHandle != IntPtr.Zero)
                 {
-                    if (findData.dwFileAttributes == FileAttributes.Directory)
+                    if ((findData.dwFileAttributes & FileAttributes.Directory) != 0)
                     {
                         String name = findData.cFileName.ToString();
                         if (name != "System Volume Information" && name != "RECYCLER" && name != "..")
@@ -535,7 +535,7 @@ namespace ftpResponse
 
                     while (InternetFindNextFile(findHandle, out findData) != IntPtr.Zero)
                     {
-                        if (findData.dwFileAttributes == FileAttributes.Directory)
+                        if ((findData.dwFileAttributes & FileAttributes.Directory) != 0)
                         {
                             String name = findData.cFileName.ToString();
                             if (name != "System Volume Information" && name != "RECYCLER" && name != "..")

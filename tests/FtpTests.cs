@@ -111,11 +111,13 @@ public class FtpTests : IClassFixture<FtpServer>, IDisposable
         File.SetLastWriteTimeUtc(Path.Combine(folder, "a.txt"), old);
         File.WriteAllText(Path.Combine(folder, "b.txt"), "abcde");
         File.SetLastWriteTimeUtc(Path.Combine(folder, "b.txt"), recent);
+        new DirectoryInfo(server.Folder("listing/locked")).Attributes |= FileAttributes.ReadOnly;
 
         Assert.True(Connect());
         Assert.True(client.SetWorkingDir("/listing"));
         Assert.Equal("/listing/", client.WorkingDir);
         Assert.Equal("..", client.ListOfDirectories[0].Name);
+        Assert.Contains(client.ListOfDirectories, d => d.Name == "locked");
         Assert.Equal(2, client.ListOfFiles.Count);
         Assert.Contains(client.ListOfFiles, f => f.Name == "a.txt" && f.Size == 3 && f.Date == old);
         Assert.Contains(client.ListOfFiles, f => f.Name == "b.txt" && f.Size == 5 && f.Date == recent);
@@ -123,7 +125,7 @@ public class FtpTests : IClassFixture<FtpServer>, IDisposable
         Assert.False(client.SetWorkingDir("/missing"));
         Assert.Equal("/listing/", client.WorkingDir);
         Assert.Equal(2, client.ListOfFiles.Count);
-        Assert.Single(client.ListOfDirectories);
+        Assert.Equal(2, client.ListOfDirectories.Count);
 
         Assert.True(client.SetWorkingDir(".."));
         Assert.Equal("/", client.WorkingDir);

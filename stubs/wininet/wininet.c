@@ -343,7 +343,10 @@ static int parseEntry(const char *line, FINDDATA *entry)
         when.tm_year = atoi(clock) - 1900;
     uint64_t ticks = ((uint64_t)timegm(&when) + 11644473600ULL) * 10000000ULL;
     memset(entry, 0, sizeof *entry);
-    entry->attributes = permissions[0] == 'd' ? 0x10 : 0x80;
+    /* Directory 0x10; read-only 0x01 when the owner may not write; else a file is normal, 0x80. */
+    entry->attributes = (permissions[0] == 'd' ? 0x10 : 0) | (permissions[2] != 'w' ? 0x01 : 0);
+    if (!entry->attributes)
+        entry->attributes = 0x80;
     entry->written.low = (uint32_t)ticks;
     entry->written.high = (uint32_t)(ticks >> 32);
     entry->sizeHigh = (uint32_t)(size >> 32);
