@@ -236,6 +236,10 @@ namespace ftpResponse
             if (Internetsession != IntPtr.Zero)
                 InternetCloseHandle(Internetsession);
 
+            // Zeroed so that a second close, or a call made after closing, doesn't reuse them.
+            FTPsession = IntPtr.Zero;
+            Internetsession = IntPtr.Zero;
+
             ListOfDirectories.Clear();
             ListOfFiles.Clear();
         }
