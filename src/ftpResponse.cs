@@ -129,10 +129,10 @@ namespace ftpResponse
         {
             public string Name { get; set; }
             public string Path { get; set; }
-            public int Size { get; set; }
+            public long Size { get; set; }
             public DateTime Date { get; set; }
 
-            public FTPFile(string Path, string Name, int Size, DateTime Date)
+            public FTPFile(string Path, string Name, long Size, DateTime Date)
             {
                 this.Path = Path;
                 this.Name = Name;
@@ -533,7 +533,7 @@ namespace ftpResponse
                     }
                     else
                     {
-                        ListOfFiles.Add(new FTPFile(_Dir, findData.cFileName.ToString(), findData.nFileSizeLow + findData.nFileSizeHigh,
+                        ListOfFiles.Add(new FTPFile(_Dir, findData.cFileName.ToString(), ((long)findData.nFileSizeHigh << 32) | (uint)findData.nFileSizeLow,
                             FileTimeToDateTime(findData.ftLastWriteTime)));
                     }
 
@@ -549,7 +549,7 @@ namespace ftpResponse
                         }
                         else
                         {
-                            ListOfFiles.Add(new FTPFile(_Dir, findData.cFileName.ToString(), findData.nFileSizeLow + findData.nFileSizeHigh,
+                            ListOfFiles.Add(new FTPFile(_Dir, findData.cFileName.ToString(), ((long)findData.nFileSizeHigh << 32) | (uint)findData.nFileSizeLow,
                                 FileTimeToDateTime(findData.ftLastWriteTime)));
                         }
                     }
