@@ -56,7 +56,7 @@ namespace ftpResponse
         public enum ConnectionModes
         {
             Active = 0,
-            Passive = 134217728
+            Passive = INTERNET_FLAG_PASSIVE
         }
         [ComVisibleAttribute(false)]
         internal struct FILETIME
@@ -106,7 +106,7 @@ namespace ftpResponse
             internal int nFileSizeLow;
             internal int dwReserved0;
             internal int dwReserved1;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = MAX_PATH)]
             internal string cFileName;
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 14)]
             internal string cAlternate;
