@@ -470,7 +470,7 @@ namespace ftpResponse
             StringBuilder sbBuf = new StringBuilder(lenBuf);
             InternetGetLastResponseInfo(out InternetCodeRet, sbBuf, ref lenBuf);
 
-            retVal = sbBuf.ToString().Substring(0, sbBuf.Length);
+            retVal = sbBuf.ToString();
             // The delegate is copied to a local first, so a handler removed on another thread
             // between the null check and the call can't cause a null reference.
             InternetResponse handler = responseHandler;
@@ -525,7 +525,7 @@ namespace ftpResponse
                 {
                     if ((findData.dwFileAttributes & FileAttributes.Directory) != 0)
                     {
-                        String name = findData.cFileName.ToString();
+                        String name = findData.cFileName;
                         if (name != "System Volume Information" && name != "RECYCLER" && name != "..")
                         {
                             ListOfDirectories.Add(new FTPDirectory(_Dir, name, FileTimeToDateTime(findData.ftLastWriteTime)));
@@ -533,7 +533,7 @@ namespace ftpResponse
                     }
                     else
                     {
-                        ListOfFiles.Add(new FTPFile(_Dir, findData.cFileName.ToString(), ((long)findData.nFileSizeHigh << 32) | (uint)findData.nFileSizeLow,
+                        ListOfFiles.Add(new FTPFile(_Dir, findData.cFileName, ((long)findData.nFileSizeHigh << 32) | (uint)findData.nFileSizeLow,
                             FileTimeToDateTime(findData.ftLastWriteTime)));
                     }
 
@@ -541,7 +541,7 @@ namespace ftpResponse
                     {
                         if ((findData.dwFileAttributes & FileAttributes.Directory) != 0)
                         {
-                            String name = findData.cFileName.ToString();
+                            String name = findData.cFileName;
                             if (name != "System Volume Information" && name != "RECYCLER" && name != "..")
                             {
                                 ListOfDirectories.Add(new FTPDirectory(_Dir, name, FileTimeToDateTime(findData.ftLastWriteTime)));
@@ -549,7 +549,7 @@ namespace ftpResponse
                         }
                         else
                         {
-                            ListOfFiles.Add(new FTPFile(_Dir, findData.cFileName.ToString(), ((long)findData.nFileSizeHigh << 32) | (uint)findData.nFileSizeLow,
+                            ListOfFiles.Add(new FTPFile(_Dir, findData.cFileName, ((long)findData.nFileSizeHigh << 32) | (uint)findData.nFileSizeLow,
                                 FileTimeToDateTime(findData.ftLastWriteTime)));
                         }
                     }
