@@ -42,7 +42,7 @@ namespace ftpResponse
         [DllImport("wininet.dll", EntryPoint = "FtpGetFileA", SetLastError = true)]
         static extern bool FtpGetFile(IntPtr hConnect, string lpszRemoteFile, string lpszNewFile, int fFailIfExists, int dwFlagsAndAttributes, int dwFlags, ref int dwContext);
         [DllImport("wininet.dll", EntryPoint = "FtpFindFirstFileA", SetLastError = true, CharSet = CharSet.Auto)]
-        static extern IntPtr FtpFindFirstFile(IntPtr hFtpSession, string lpszSearchFile, out WIN32_FIND_DATA lpFindFileData, int dwFlags, int dwContent);
+        static extern IntPtr FtpFindFirstFile(IntPtr hFtpSession, string lpszSearchFile, out WIN32_FIND_DATA lpFindFileData, int dwFlags, int dwContext);
         [DllImport("wininet.dll", EntryPoint = "InternetFindNextFileA", CharSet = CharSet.Auto, SetLastError = true)]
         static extern IntPtr InternetFindNextFile(IntPtr hFind, out WIN32_FIND_DATA lpvFindData);
         #endregion
